@@ -144,6 +144,7 @@ namespace CustomWholesaleExample
 		public FloatMenu OpenMenu()
 		{
 			FloatMenu menu = new FloatMenu(console.GetFloatMenuOptions(colonist).ToList());
+			Find.WindowStack.Windows.RemoveAll(w => w is FloatMenu);
 			Find.WindowStack.Add(menu);
 			return menu;
 		}

@@ -9,8 +9,6 @@ namespace CustomWholesale.Tests
 	[Collection("Host")]
 	public class ConsoleTests
 	{
-		private static int Find(Host host, string kind, string label) => host.Draw().First(c => c.kind == kind && c.label.StartsWith(label)).number;
-
 		[Fact]
 		public void SettingsPageSlidesRoundsTogglesAndWritesTheFile()
 		{
@@ -19,7 +17,7 @@ namespace CustomWholesale.Tests
 			int minSlider = host.Draw().First(c => c.kind == "slider").number;
 			host.Slide(minSlider, 0.05f);
 			host.Slide(minSlider + 2, 23.6f);
-			host.Click(Find(host, "checkbox", "One-day"));
+			host.Press("checkbox", "One-day");
 			Assert.Equal(0.1f, CustomWholesaleMod.Settings.minDiscount);
 			Assert.Equal(24f, CustomWholesaleMod.Settings.deliveryHours);
 			Assert.False(CustomWholesaleMod.Settings.enableFactionCooldown);
