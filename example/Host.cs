@@ -100,6 +100,7 @@ namespace CustomWholesaleExample
 			Find.WindowStack.Windows.Clear();
 			Find.LetterStack.letters.Clear();
 			Messages.Shown.Clear();
+			DropPodUtility.Dropped.Clear();
 			Game game = new Game();
 			Current.Game = game;
 			AddFaction("PlayerColony", "Colony", 0, false);

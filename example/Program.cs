@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using RimWorld;
 using Verse;
 
 namespace CustomWholesaleExample
@@ -97,6 +98,7 @@ namespace CustomWholesaleExample
 
 		private static int shownMessages;
 		private static int shownLetters;
+		private static int shownPods;
 
 		/// <summary>The top window's numbered controls, then the messages and letters since the last print.</summary>
 		private static void Print(Host host)
@@ -119,6 +121,21 @@ namespace CustomWholesaleExample
 				Console.WriteLine("letter: " + letter.label + ": " + letter.text);
 			}
 			shownLetters = Find.LetterStack.letters.Count;
+			foreach (List<Thing> pod in DropPodUtility.Dropped.Skip(shownPods))
+			{
+				Console.WriteLine("drop pods: " + string.Join(", ", pod.Select(Describe)));
+			}
+			shownPods = DropPodUtility.Dropped.Count;
+		}
+
+		/// <summary>A dropped thing with its count, quality, weapon traits and genes.</summary>
+		private static string Describe(Thing thing)
+		{
+			List<string> parts = new List<string>();
+			if (thing.TryGetComp<CompQuality>() is CompQuality quality) parts.Add(quality.Quality.ToString());
+			if (thing.TryGetComp<CompUniqueWeapon>() is CompUniqueWeapon unique) parts.AddRange(unique.TraitsListForReading.Select(t => t.label));
+			if (thing is Genepack genepack) parts.AddRange(genepack.GeneSet.GenesListForReading.Select(g => g.label));
+			return thing.stackCount + " x " + thing.LabelCap + (parts.Count > 0 ? " (" + string.Join(", ", parts) + ")" : "");
 		}
 	}
 }

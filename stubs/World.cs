@@ -243,9 +243,13 @@ namespace RimWorld
 
 	public static class DropPodUtility
 	{
+		/// <summary>Each drop's things, kept for the host to print.</summary>
+		public static readonly List<List<Thing>> Dropped = new List<List<Thing>>();
+
 		/// <summary>The host has no physics: each thing lands at once on the drop spot.</summary>
 		public static void DropThingsNear(IntVec3 dropCenter, Map map, IEnumerable<Thing> things, int openDelay = 110, bool canInstaDropDuringInit = false, bool leaveSlag = false, bool canRoofPunch = true, bool forbid = true, bool allowFogged = true)
 		{
+			Dropped.Add(things.ToList());
 			foreach (Thing thing in things)
 			{
 				thing.SpawnSetup(map, dropCenter);

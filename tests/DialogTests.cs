@@ -10,8 +10,6 @@ namespace CustomWholesale.Tests
 	[Collection("Host")]
 	public class DialogTests
 	{
-		private static Faction FactionOf(string defName) => Verse.Find.FactionManager.AllFactionsListForReading.First(f => f.def.defName == defName);
-
 		private static int DeliveryTicks => (int)(CustomWholesaleMod.Settings.deliveryHours * 2500f);
 
 		[Fact]
@@ -70,11 +68,11 @@ namespace CustomWholesale.Tests
 		{
 			Host host = Host.NewGame();
 			GameComponent_CustomWholesale component = GameComponent_CustomWholesale.Get();
-			Faction empire = FactionOf("Empire");
+			Faction empire = HostControls.FactionOf("Empire");
 			component.AddOrder(new WholesaleOrder { faction = empire, deliveryTick = int.MaxValue });
 			Assert.Equal(60000, component.GetCooldownTicks(empire));
 			Assert.Equal(0, component.GetCustomItemCooldownTicks(empire));
-			Assert.Equal(0, component.GetCooldownTicks(FactionOf("OutlanderCivil")));
+			Assert.Equal(0, component.GetCooldownTicks(HostControls.FactionOf("OutlanderCivil")));
 
 			component.AddOrder(new WholesaleOrder { faction = empire, orderKind = "CustomItem", deliveryTick = int.MaxValue });
 			host.Tick(30000);
@@ -137,15 +135,15 @@ namespace CustomWholesale.Tests
 		public void CustomItemChoicesFollowTheFactionsTechLevelAndTheItemsStuff()
 		{
 			Host host = Host.NewGame();
-			Faction tribe = FactionOf("TribeCivil");
-			Faction outlanders = FactionOf("OutlanderCivil");
+			Faction tribe = HostControls.FactionOf("TribeCivil");
+			Faction outlanders = HostControls.FactionOf("OutlanderCivil");
 			Assert.Empty(EquipmentCustomizationCatalog.AvailableItemsForCategory(EquipmentCustomizationCategories.RangedWeapon, tribe));
 			Assert.Equal(new[] { "MeleeWeapon_LongSword" }, EquipmentCustomizationCatalog.AvailableItemsForCategory(EquipmentCustomizationCategories.MeleeWeapon, tribe).Select(i => i.ThingDef.defName));
 			Assert.Empty(EquipmentCustomizationCatalog.AvailableItemsForCategory(EquipmentCustomizationCategories.Armor, tribe));
 			Assert.Equal(3, EquipmentCustomizationCatalog.AvailableItemsForCategory(EquipmentCustomizationCategories.RangedWeapon, outlanders).Count);
 			Assert.Equal(QualityCategory.Excellent, EquipmentCustomizationUtility.AvailableQualitiesForFaction(tribe).Last());
 			Assert.Equal(QualityCategory.Masterwork, EquipmentCustomizationUtility.AvailableQualitiesForFaction(outlanders).Last());
-			Assert.Equal(QualityCategory.Legendary, EquipmentCustomizationUtility.MaxQualityForFaction(FactionOf("Empire")));
+			Assert.Equal(QualityCategory.Legendary, EquipmentCustomizationUtility.MaxQualityForFaction(HostControls.FactionOf("Empire")));
 
 			host.OpenDialog(2);
 			host.Press("button", "Category");

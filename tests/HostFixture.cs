@@ -1,5 +1,5 @@
-// Starts the host once for the whole test run, as the game starts once: the mod is loaded with a
-// settings file that holds out-of-range values.
+// Starts the host once for the whole test run, as the game starts once: the mod and the example's
+// other mod are loaded with a settings file that holds out-of-range values.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,7 +19,7 @@ namespace CustomWholesale.Tests
 			Directory.CreateDirectory(ConfigFolder);
 			File.WriteAllText(Path.Combine(ConfigFolder, "Mod_codex.customwholesale_CustomWholesaleMod.xml"),
 				"<SettingsBlock><minDiscount>0.05</minDiscount><deliveryHours>500</deliveryHours></SettingsBlock>");
-			Host.LoadMods(Host.FindRoot(), ConfigFolder, new string[0]);
+			Host.LoadMods(Host.FindRoot(), ConfigFolder, new[] { Path.Combine(Host.FindRoot(), "example", "OtherMod") });
 		}
 	}
 
@@ -45,6 +45,8 @@ namespace CustomWholesale.Tests
 			host.Tick(6);
 			return Verse.Find.WindowStack.Top;
 		}
+
+		public static RimWorld.Faction FactionOf(string defName) => Verse.Find.FactionManager.AllFactionsListForReading.First(f => f.def.defName == defName);
 
 		public static List<WholesaleOrder> PendingOrders() => Traverse.Create(GameComponent_CustomWholesale.Get()).Field<List<WholesaleOrder>>("pendingOrders").Value;
 	}
