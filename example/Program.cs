@@ -100,7 +100,7 @@ namespace CustomWholesaleExample
 		private static int shownLetters;
 		private static int shownPods;
 
-		/// <summary>The top window's numbered controls, then the messages and letters since the last print.</summary>
+		/// <summary>The top window's numbered controls, then the messages, letters and drop pods since the last print.</summary>
 		private static void Print(Host host)
 		{
 			List<DrawnControl> controls = host.Draw();

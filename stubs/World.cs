@@ -249,8 +249,9 @@ namespace RimWorld
 		/// <summary>The host has no physics: each thing lands at once on the drop spot.</summary>
 		public static void DropThingsNear(IntVec3 dropCenter, Map map, IEnumerable<Thing> things, int openDelay = 110, bool canInstaDropDuringInit = false, bool leaveSlag = false, bool canRoofPunch = true, bool forbid = true, bool allowFogged = true)
 		{
-			Dropped.Add(things.ToList());
-			foreach (Thing thing in things)
+			List<Thing> dropped = things.ToList();
+			Dropped.Add(dropped);
+			foreach (Thing thing in dropped)
 			{
 				thing.SpawnSetup(map, dropCenter);
 			}

@@ -73,7 +73,7 @@ namespace CustomWholesale.Tests
 			host.SetPower(true);
 			host.OpenMenu();
 			host.Click(3);
-			Verse.Find.FactionManager.AllFactionsListForReading.First(f => f.def.defName == "Empire").hostile = true;
+			HostControls.FactionOf("Empire").hostile = true;
 			host.Tick(1);
 			Assert.Null(Verse.Find.WindowStack.Top);
 			Assert.Equal("The Empire cannot trade genepacks now.", Messages.Shown.Last().text);

@@ -20,7 +20,7 @@ namespace CustomWholesale.Tests
 			}
 		}
 
-		private static List<Thing> Things(Host host, string defName) => host.map.listerThings.AllThings.Where(t => t.def.defName == defName).ToList();
+		private static List<Thing> Things(Host host, string defName) => host.map.listerThings.ThingsOfDef(DefDatabase<ThingDef>.GetNamed(defName));
 
 		[Fact]
 		public void DueOrdersArriveByDropPodWithALetterAtTheNextCheck()
