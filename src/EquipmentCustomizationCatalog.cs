@@ -109,7 +109,7 @@ namespace CustomWholesale
 
         /// <summary>
         /// All name and tag checks are case-insensitive substring tests on lowercased text. The two
-        /// lance names are checked only when the def is apparel.
+        /// lance names are checked only when the def is a weapon.
         /// </summary>
         private static bool IsSpecialOrConsumableEquipment(ThingDef thingDef)
         {
@@ -118,7 +118,7 @@ namespace CustomWholesale
             if (defName.Contains("persona") || defName.Contains("artifact") || defName.Contains("archotech"))
                 return true;
 
-            if (thingDef.IsApparel)
+            if (thingDef.IsWeapon)
             {
                 if (defName.Contains("psychicshocklance") || defName.Contains("psychicinsanitylance"))
                     return true;

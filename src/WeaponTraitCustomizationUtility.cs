@@ -147,9 +147,9 @@ namespace CustomWholesale
 
         /// <summary>
         /// The first pass walks backwards so RemoveAt does not shift unvisited items. It drops
-        /// entries at index maxTraits or beyond, keeping the earliest picks, and drops traits not
-        /// in availableTraits. The second pass takes each trait out and re-inserts it only if it
-        /// clashes with none left. Example: in [A, B, C] where A and C conflict, C is checked
+        /// traits not in availableTraits; then entries at index maxTraits or beyond are dropped,
+        /// keeping the earliest picks. The second pass takes each trait out and re-inserts it only
+        /// if it clashes with none left. Example: in [A, B, C] where A and C conflict, C is checked
         /// against [A, B] and dropped, then B and A survive, giving [A, B].
         /// </summary>
         public static void RemoveInvalidSelectedTraits(List<WeaponTraitDef> selectedTraits, List<WeaponTraitDef> availableTraits, int maxTraits)
@@ -159,10 +159,15 @@ namespace CustomWholesale
 
             for (int i = selectedTraits.Count - 1; i >= 0; i--)
             {
-                if (i >= maxTraits || !availableTraits.Contains(selectedTraits[i]))
+                if (!availableTraits.Contains(selectedTraits[i]))
                 {
                     selectedTraits.RemoveAt(i);
                 }
+            }
+
+            if (selectedTraits.Count > maxTraits)
+            {
+                selectedTraits.RemoveRange(maxTraits, selectedTraits.Count - maxTraits);
             }
 
             for (int i = selectedTraits.Count - 1; i >= 0; i--)

@@ -140,7 +140,7 @@ namespace CustomWholesale.Tests
 			Assert.Empty(EquipmentCustomizationCatalog.AvailableItemsForCategory(EquipmentCustomizationCategories.RangedWeapon, tribe));
 			Assert.Equal(new[] { "MeleeWeapon_LongSword" }, EquipmentCustomizationCatalog.AvailableItemsForCategory(EquipmentCustomizationCategories.MeleeWeapon, tribe).Select(i => i.ThingDef.defName));
 			Assert.Empty(EquipmentCustomizationCatalog.AvailableItemsForCategory(EquipmentCustomizationCategories.Armor, tribe));
-			Assert.Equal(3, EquipmentCustomizationCatalog.AvailableItemsForCategory(EquipmentCustomizationCategories.RangedWeapon, outlanders).Count);
+			Assert.Equal(new[] { "Gun_AssaultRifle", "Gun_ChargeBlaster", "Gun_ChargeRifle" }, EquipmentCustomizationCatalog.AvailableItemsForCategory(EquipmentCustomizationCategories.RangedWeapon, outlanders).Select(i => i.ThingDef.defName));
 			Assert.Equal(QualityCategory.Excellent, EquipmentCustomizationUtility.AvailableQualitiesForFaction(tribe).Last());
 			Assert.Equal(QualityCategory.Masterwork, EquipmentCustomizationUtility.AvailableQualitiesForFaction(outlanders).Last());
 			Assert.Equal(QualityCategory.Legendary, EquipmentCustomizationUtility.MaxQualityForFaction(HostControls.FactionOf("Empire")));
@@ -167,6 +167,9 @@ namespace CustomWholesale.Tests
 			List<WeaponTraitDef> selected = new List<WeaponTraitDef>(traits);
 			WeaponTraitCustomizationUtility.RemoveInvalidSelectedTraits(selected, traits, 2);
 			Assert.Equal(new[] { "GoldInlay" }, selected.Select(t => t.defName));
+			selected = new List<WeaponTraitDef> { DefDatabase<WeaponTraitDef>.GetNamed("Frenzy"), traits[0], traits[2] };
+			WeaponTraitCustomizationUtility.RemoveInvalidSelectedTraits(selected, traits, 2);
+			Assert.Equal(new[] { "GoldInlay", "LongBarrel" }, selected.Select(t => t.defName));
 		}
 
 		[Fact]
