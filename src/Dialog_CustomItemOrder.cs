@@ -664,27 +664,27 @@ namespace CustomWholesale
             // - 18) / 4 = 58 each.
             float buttonWidth = (rect.width - 18f) / 4f;
 
-            Rect dec1Rect = new Rect(rect.x, rect.y, buttonWidth, rect.height);
-            Rect decRect = new Rect(dec1Rect.xMax + 6f, rect.y, buttonWidth, rect.height);
-            Rect incRect = new Rect(decRect.xMax + 6f, rect.y, buttonWidth, rect.height);
-            Rect inc1Rect = new Rect(incRect.xMax + 6f, rect.y, buttonWidth, rect.height);
+            Rect decreaseLarge = new Rect(rect.x, rect.y, buttonWidth, rect.height);
+            Rect decreaseSmall = new Rect(decreaseLarge.xMax + 6f, rect.y, buttonWidth, rect.height);
+            Rect increaseSmall = new Rect(decreaseSmall.xMax + 6f, rect.y, buttonWidth, rect.height);
+            Rect increaseLarge = new Rect(increaseSmall.xMax + 6f, rect.y, buttonWidth, rect.height);
 
-            if (Widgets.ButtonText(dec1Rect, "CustomWholesale_DecreaseLarge".Translate(largeStep.ToString())))
+            if (Widgets.ButtonText(decreaseLarge, "CustomWholesale_DecreaseLarge".Translate(largeStep.ToString())))
             {
                 quantity -= largeStep;
             }
 
-            if (Widgets.ButtonText(decRect, "CustomWholesale_DecreaseSmall".Translate("1")))
+            if (Widgets.ButtonText(decreaseSmall, "CustomWholesale_DecreaseSmall".Translate("1")))
             {
                 quantity--;
             }
 
-            if (Widgets.ButtonText(incRect, "CustomWholesale_IncreaseSmall".Translate("1")))
+            if (Widgets.ButtonText(increaseSmall, "CustomWholesale_IncreaseSmall".Translate("1")))
             {
                 quantity++;
             }
 
-            if (Widgets.ButtonText(inc1Rect, "CustomWholesale_IncreaseLarge".Translate(largeStep.ToString())))
+            if (Widgets.ButtonText(increaseLarge, "CustomWholesale_IncreaseLarge".Translate(largeStep.ToString())))
             {
                 quantity += largeStep;
             }
