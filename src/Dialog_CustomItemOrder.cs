@@ -45,7 +45,7 @@ namespace CustomWholesale
         /// EquipmentCustomizationCategories; after construction it is set only from the ids in
         /// EquipmentCustomizationCategories.Options.
         /// </summary>
-        private string selectedCategory = "RangedWeapon";
+        private string selectedCategory = EquipmentCustomizationCategories.RangedWeapon;
         private CustomItemOption selectedItem;
         private ThingDef selectedStuff;
         /// <summary>
@@ -504,7 +504,7 @@ namespace CustomWholesale
                 quantity = 1;
             }
 
-            quantity = Mathf.Clamp(quantity, 1, 10);
+            quantity = Mathf.Clamp(quantity, 1, EquipmentCustomizationPricing.MaxQuantity);
 
             int relation = WholesaleUtility.GetRelation(selectedFaction);
             // These multipliers and the base price feed only the displayed breakdown; the amount
@@ -689,7 +689,7 @@ namespace CustomWholesale
                 quantity += largeStep;
             }
 
-            quantity = Mathf.Clamp(quantity, 1, 10);
+            quantity = Mathf.Clamp(quantity, 1, EquipmentCustomizationPricing.MaxQuantity);
         }
 
         /// <summary>
@@ -860,7 +860,7 @@ namespace CustomWholesale
                 return;
             }
             WholesaleOrder order = new WholesaleOrder();
-            order.orderKind = "CustomItem";
+            order.orderKind = WholesaleOrderKind.CustomItem;
             order.faction = selectedFaction;
             // Defs are stored by defName, and the delivered def comes from DeliveryThingDef, so it
             // may differ from the def of the selected item when traits are chosen.

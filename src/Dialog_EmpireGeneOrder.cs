@@ -363,7 +363,7 @@ namespace CustomWholesale
             // price and discount.
             var order = new WholesaleOrder
             {
-                orderKind = "Gene",
+                orderKind = WholesaleOrderKind.Gene,
                 faction = empire,
                 thingDefName = "Genepack",
 

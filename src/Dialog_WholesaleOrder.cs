@@ -37,7 +37,7 @@ namespace CustomWholesale
         /// Category id passed to WholesaleCatalog and WholesaleCategories.LabelFor; the window
         /// starts on "All".
         /// </summary>
-        private string selectedCategory = "All";
+        private string selectedCategory = WholesaleCategories.All;
         private int quantity;
 
         public override Vector2 InitialSize

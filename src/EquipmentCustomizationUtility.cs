@@ -45,7 +45,7 @@ namespace CustomWholesale
             // category strings must match exactly.
             if (factionTech <= TechLevel.Neolithic)
             {
-                return (category == "MeleeWeapon" || category == "Clothing") && itemTech <= TechLevel.Medieval;
+                return (category == EquipmentCustomizationCategories.MeleeWeapon || category == EquipmentCustomizationCategories.Clothing) && itemTech <= TechLevel.Medieval;
             }
 
             if (factionTech <= TechLevel.Medieval)

@@ -82,7 +82,7 @@ namespace CustomWholesale
             string factionKey = WholesaleUtility.FactionKey(order.faction);
             if (factionKey != null)
             {
-                if (order.orderKind == "CustomItem")
+                if (order.orderKind == WholesaleOrderKind.CustomItem)
                 {
                     lastCustomItemOrderTicksByFaction[factionKey] = Find.TickManager.TicksGame;
                 }
@@ -167,12 +167,12 @@ namespace CustomWholesale
         /// </summary>
         private bool TryDeliver(WholesaleOrder order)
         {
-            if (order.orderKind == "Gene")
+            if (order.orderKind == WholesaleOrderKind.Gene)
             {
                 return TryDeliverGeneOrder(order);
             }
 
-            if (order.orderKind == "CustomItem")
+            if (order.orderKind == WholesaleOrderKind.CustomItem)
             {
                 return TryDeliverCustomItemOrder(order);
             }
@@ -255,7 +255,7 @@ namespace CustomWholesale
 
             // Delivers between 1 and 10 items; for example, an order of 25 yields 10 and an order
             // of 0 yields 1.
-            int quantityToDeliver = UnityEngine.Mathf.Clamp(order.quantity, 1, 10);
+            int quantityToDeliver = UnityEngine.Mathf.Clamp(order.quantity, 1, EquipmentCustomizationPricing.MaxQuantity);
             for (int i = 0; i < quantityToDeliver; i++)
             {
                 Thing thing = ThingMaker.MakeThing(def, stuffDef);

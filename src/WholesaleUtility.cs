@@ -14,7 +14,7 @@ namespace CustomWholesale
 {
     public static class WholesaleUtility
     {
-        public const float TicksPerHour = 2500f;
+        public const float TicksPerHour = GenDate.TicksPerHour;
 
         // Non-hostile, non-player, non-defeated factions with relation >= 0, sorted by name.
         public static List<Faction> GetAvailableFactions()
