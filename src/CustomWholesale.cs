@@ -70,14 +70,8 @@ namespace CustomWholesale
             // Rounding snaps the slider to whole hours, so 23.6 becomes 24, which matches the
             // rounded label above.
             Settings.deliveryHours = Mathf.Round(listing.Slider(Settings.deliveryHours, 1f, 120f));
-            // CheckboxLabeled takes a ref, so the flag is copied to a local, toggled there and
-            // written back.
-            bool enableFactionCooldown = Settings.enableFactionCooldown;
-            listing.CheckboxLabeled(Translator.Translate("CustomWholesale_SettingsCooldown"), ref enableFactionCooldown);
-            Settings.enableFactionCooldown = enableFactionCooldown;
-            bool enableCustomItemCooldown = Settings.enableCustomItemCooldown;
-            listing.CheckboxLabeled(Translator.Translate("CustomWholesale_SettingsCustomItemCooldown"), ref enableCustomItemCooldown);
-            Settings.enableCustomItemCooldown = enableCustomItemCooldown;
+            listing.CheckboxLabeled(Translator.Translate("CustomWholesale_SettingsCooldown"), ref Settings.enableFactionCooldown);
+            listing.CheckboxLabeled(Translator.Translate("CustomWholesale_SettingsCustomItemCooldown"), ref Settings.enableCustomItemCooldown);
             Settings.Normalize();
             listing.End();
         }

@@ -867,14 +867,14 @@ namespace CustomWholesale
             order.thingDefName = deliveryThingDef.defName;
             order.stuffDefName = selectedStuff != null ? selectedStuff.defName : null;
             order.qualityCategory = selectedQuality.ToString();
-            order.weaponTraitDefNames = selectedWeaponTraits.Select(delegate(WeaponTraitDef trait) { return trait.defName; }).ToList();
+            order.weaponTraitDefNames = selectedWeaponTraits.Select(trait => trait.defName).ToList();
             // Applies the same rule as the quantity lock, so trait orders and restricted items
             // always deliver 1.
             order.quantity = selectedWeaponTraits.Count > 0 || WeaponDangerUtility.IsRestricted(danger) ? 1 : quantity;
             order.pricePaid = price;
             order.discountMultiplier = discount;
             order.deliveryTick = deliveryTick;
-            order.mapTile = (int)map.Tile;
+            order.mapTile = map.Tile;
 
             // The order goes to the shared game component; the window keeps no reference to it
             // after closing.

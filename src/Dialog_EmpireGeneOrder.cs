@@ -372,7 +372,7 @@ namespace CustomWholesale
                 pricePaid = price,
                 discountMultiplier = discount,
                 deliveryTick = deliveryTick,
-                mapTile = (int)map.Tile
+                mapTile = map.Tile
             };
 
             GameComponent_CustomWholesale.Get().AddOrder(order);

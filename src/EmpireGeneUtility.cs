@@ -219,8 +219,7 @@ namespace CustomWholesale
             var genes = category.AvailableGenes;
             if (ownedGenes != null)
             {
-                var ownedGenesSnapshot = ownedGenes;
-                var missingGenes = genes.Where(gene => !ownedGenesSnapshot.Contains(gene)).ToList();
+                var missingGenes = genes.Where(gene => !ownedGenes.Contains(gene)).ToList();
                 if (missingGenes.Count > 0)
                 {
                     return missingGenes.RandomElement();

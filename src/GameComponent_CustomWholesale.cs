@@ -98,7 +98,7 @@ namespace CustomWholesale
         /// returns one day minus elapsed ticks, floored at 0. For example, with the last order at
         /// tick 100000, at tick 130000 it returns 60000 - 30000 = 30000.
         /// </summary>
-        public int GetCooldownTicks(RimWorld.Faction faction)
+        public int GetCooldownTicks(Faction faction)
         {
             if (!CustomWholesaleMod.Settings.enableFactionCooldown)
             {
@@ -112,11 +112,11 @@ namespace CustomWholesale
             }
 
             int elapsed = Find.TickManager.TicksGame - lastOrderTicksByFaction[factionKey];
-            int cooldown = UnityEngine.Mathf.RoundToInt(GenDate.TicksPerDay);
+            int cooldown = GenDate.TicksPerDay;
             return UnityEngine.Mathf.Max(0, cooldown - elapsed);
         }
 
-        public int GetCustomItemCooldownTicks(RimWorld.Faction faction)
+        public int GetCustomItemCooldownTicks(Faction faction)
         {
             if (!CustomWholesaleMod.Settings.enableCustomItemCooldown)
             {
@@ -131,7 +131,7 @@ namespace CustomWholesale
 
             int elapsed = Find.TickManager.TicksGame - lastCustomItemOrderTicksByFaction[factionKey];
             // Custom-item orders wait two in-game days rather than one.
-            int cooldown = UnityEngine.Mathf.RoundToInt(GenDate.TicksPerDay * 2f);
+            int cooldown = GenDate.TicksPerDay * 2;
             return UnityEngine.Mathf.Max(0, cooldown - elapsed);
         }
 

@@ -6,7 +6,6 @@
  */
 using System.Collections.Generic;
 using RimWorld;
-using RimWorld.Planet;
 using UnityEngine;
 using Verse;
 
@@ -85,8 +84,7 @@ namespace CustomWholesale
             List<Map> maps = Find.Maps;
             for (int i = 0; i < maps.Count; i++)
             {
-                // The int tile is cast to PlanetTile so it can be compared with the map's tile.
-                if (maps[i].Tile == (PlanetTile)tile)
+                if (maps[i].Tile == tile)
                 {
                     return maps[i];
                 }
